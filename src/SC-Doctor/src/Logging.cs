@@ -1,0 +1,5 @@
+using System.Diagnostics;
+
+namespace ScDoctor;
+
+internal enum LogLevel { Debug, Info, Warn, Error }
