@@ -77,7 +77,7 @@ internal static class Log
     static string Cult(System.Globalization.CultureInfo c)
         => string.IsNullOrEmpty(c.Name) ? "инвариантная" : c.Name;
 
-    static bool IsAdmin()
+    internal static bool IsAdmin()
     {
         try
         {

@@ -50,8 +50,8 @@ internal static class Fixer
     {
         try
         {
-            var a = Path.GetFullPath(path).TrimEnd('\\') + "\\";
-            var b = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            var a = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var b = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return a.StartsWith(b, StringComparison.OrdinalIgnoreCase);
         }
         catch
@@ -82,8 +82,8 @@ internal static class Fixer
                 "delete-dir" => DeleteDir(Arg(a, "path"), p, dryRun, backup),
                 "delete-mask" => DeleteMask(Arg(a, "dir"), Arg(a, "mask"), p, dryRun, backup),
                 "keep-newest" => KeepNewest(Arg(a, "dir"), Arg(a, "mask"), int.Parse(Arg(a, "keep")), p, dryRun, backup),
-                "open-folder" => OpenFolder(Arg(a, "path")),
-                "open-uri" => OpenUri(Arg(a, "uri")),
+                "open-folder" => dryRun ? new FixResult(true, "будет открыта папка", 0, null) : OpenFolder(Arg(a, "path")),
+                "open-uri" => dryRun ? new FixResult(true, "будет открыта ссылка", 0, null) : OpenUri(Arg(a, "uri")),
                 "flush-dns" => FlushDns(dryRun),
                 "set-renderer" => SetRenderer(Arg(a, "game-path"), Arg(a, "renderer"), p, dryRun, backup),
                 "remove-renderer" => RemoveRenderer(Arg(a, "game-path"), p, dryRun, backup),

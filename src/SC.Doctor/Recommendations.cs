@@ -7,7 +7,7 @@ internal sealed record NetworkInfo(
     List<string> VpnAdapters,
     List<string> FirewallBlocks,
     bool ActiveIsWifi,
-    string Proxy);
+    string? Proxy);
 
 internal sealed record SystemProfile(
     string ScannedAt,

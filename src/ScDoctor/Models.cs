@@ -1,9 +1,5 @@
 namespace ScDoctor;
 
-internal enum Severity { Critical, Warning, Info, Ok }
-
-internal enum RemedyRisk { Safe, Elevated, Destructive }
-
 internal sealed record Remedy(
     string? AutoTitle,              // null = nothing automatic
     List<AutoAction> Auto,
