@@ -56,7 +56,7 @@ internal static class RulesUpdate
 
             var data = JsonSerializer.Deserialize<RulesData>(body,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (data == null || string.IsNullOrWhiteSpace(data.Version))
+            if (data == null || string.IsNullOrWhiteSpace(data.Version) || data.Version == new RulesData().Version)
             {
                 Log.Warn("база", "с сервера пришёл файл без версии — игнорирую");
                 return RulesUpdateStatus.Failed;
