@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,13 +25,23 @@ internal static class Sandbox
     public static string New()
     {
         Home = Directory.CreateTempSubdirectory("scdoctor-").FullName;
-        Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Set("HOME", Home);
+        Set("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Set("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("SystemRoot", null);
         foreach (var d in new[] { ".config", ".local/share", "Desktop" })
             Directory.CreateDirectory(Path.Combine(Home, d));
         return Home;
+    }
+
+    // Замена shell32 читает окружение процесса через getenv, а не копию .NET: меняем оба.
+    [DllImport("libc")]
+    static extern int setenv(string name, string value, int overwrite);
+
+    static void Set(string name, string value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        setenv(name, value, 1);
     }
 
     /// <summary>Установка игры с каналом LIVE; возвращает корень, который задают вручную.</summary>
