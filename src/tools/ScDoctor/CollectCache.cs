@@ -16,7 +16,14 @@ internal static class CollectCache
         if (!Directory.Exists(ShaderRoot)) return list;
         bool judge = games.Count > 0 && games.All(g => g.Branch != "?");
 
-        foreach (var dir in Directory.EnumerateDirectories(ShaderRoot))
+        List<string> dirs;
+        try { dirs = Directory.EnumerateDirectories(ShaderRoot).ToList(); }
+        catch (Exception e)
+        {
+            Log.Warn("кеш", "папка кеша шейдеров не прочитана: " + e.Message);
+            return list;
+        }
+        foreach (var dir in dirs)
         {
             var name = Path.GetFileName(dir);
             bool link = Fs.IsLink(dir);
