@@ -125,7 +125,7 @@ internal static class Fixer
         }
     }
 
-    private static bool IsProcessRunning(string name)
+    internal static bool IsProcessRunning(string name)
     {
         try
         {
