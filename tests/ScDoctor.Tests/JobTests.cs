@@ -16,11 +16,14 @@ public class JobTests
         Sandbox.New();
         var root = Sandbox.Game(userCfg: "sys_budget_videomem = 2048\n");
         for (int i = 0; i < 25; i++) Sandbox.Write(Path.Combine(Sandbox.Live, $"level_stats_{i}.csv"));
+        Sandbox.Write(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "rsilauncher", "logs", "log.log"),
+            """{"[main][error]": "Request \"GET library\" failed", "x": 1}""");
 
         var (profile, findings) = Scan.Run(Sandbox.Rules(), root);
 
         var game = Assert.Single(profile.Games);
         Assert.Equal(("LIVE", "4.0.2.9428615"), (game.Channel, game.Version));
+        Assert.Equal("Request \"GET library\" failed", Assert.Single(profile.Launcher!.RecentErrors));
         var ids = Sandbox.Ids(findings);
         foreach (var id in new[] { "sig.device-lost", "vulkan.fallback", "eac.broken", "junk.levelstats", "usercfg.lint", "trigger.first-run" })
             Assert.Contains(id, ids);

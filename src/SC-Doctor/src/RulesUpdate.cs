@@ -39,7 +39,7 @@ internal static class RulesUpdate
             // до разбора содержимого.
             if (File.Exists(StampPath)
                 && DateTime.TryParse(File.ReadAllText(StampPath),
-                    CultureInfo.InvariantCulture, DateTimeStyles.None, out var last)
+                    CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var last)
                 && DateTime.UtcNow - last < minInterval)
             {
                 Log.Debug("база", $"проверка обновления пропущена, прошлая была {last:yyyy-MM-dd HH:mm} UTC");

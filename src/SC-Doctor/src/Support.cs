@@ -23,7 +23,7 @@ internal static class Support
     {
         Log.Info("поддержка", "собираю архив для отправки");
         var path = Path.Combine(targetDir ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-                                $"sc-doctor-support-{DateTime.Now:yyyy-MM-dd-HHmm}.zip");
+                                $"sc-doctor-support-{DateTime.Now:yyyy-MM-dd-HHmmss}.zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
 
         AddText(zip, "ЧИТАТЬ.txt", Readme());

@@ -10,7 +10,7 @@ internal static class CollectLauncher
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "rsilauncher", "logs", "log.log");
 
     private static readonly Regex RxVersion = new(@"Update for version (?<cur>\d+(?:\.\d+)+)[^""\r\n]*?latest version:\s*(?<latest>\d+(?:\.\d+)+)", RegexOptions.Compiled);
-    private static readonly Regex RxError = new("\"\\[(?:main|renderer)\\]\\[error\\]\\s*\"\\s*:\\s*\"(?<msg>[^\"]{5,300})", RegexOptions.Compiled);
+    private static readonly Regex RxError = new("\"\\[(?:main|renderer)\\]\\[error\\]\\s*\"\\s*:\\s*\"(?<msg>(?:[^\"\\\\]|\\\\.){5,300})", RegexOptions.Compiled);
 
     public static LauncherInfo? Read(RulesData rules)
     {
