@@ -22,8 +22,8 @@ internal static class Log
 
     static string? _file;
 
-    public static string File_
-        => _file ??= System.IO.Path.Combine(Dir, $"sc-doctor-{DateTime.Now:yyyy-MM-dd}.log");
+    public static string FilePath
+        => _file ??= Path.Combine(Dir, $"sc-doctor-{DateTime.Now:yyyy-MM-dd}.log");
 
     /// <summary>Пере-экспорт Privacy.Scrub для удобства вызова из модулей проверок.</summary>
     public static string  Scrub(string  text) => Privacy.Scrub(text);
@@ -37,7 +37,7 @@ internal static class Log
         {
             Directory.CreateDirectory(Dir);
             var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level.ToString().ToUpperInvariant(),-5} [{area}] {Scrub(message)}";
-            lock (Gate) File.AppendAllText(File_, line + Environment.NewLine, Encoding.UTF8);
+            lock (Gate) File.AppendAllText(FilePath, line + Environment.NewLine, Encoding.UTF8);
         }
         catch
         {
@@ -69,12 +69,12 @@ internal static class Log
         Write(LogLevel.Info, "старт",
             $"ОС: {Environment.OSVersion} · .NET {Environment.Version} · {(Environment.Is64BitProcess ? "x64" : "x86")}");
         Write(LogLevel.Info, "старт",
-            $"культура: {Cult(System.Globalization.CultureInfo.CurrentCulture)} · " +
-            $"UI: {Cult(System.Globalization.CultureInfo.CurrentUICulture)}");
+            $"культура: {CultureName(System.Globalization.CultureInfo.CurrentCulture)} · " +
+            $"UI: {CultureName(System.Globalization.CultureInfo.CurrentUICulture)}");
         Write(LogLevel.Info, "старт", $"права администратора: {IsAdmin()}");
     }
 
-    static string Cult(System.Globalization.CultureInfo c)
+    static string CultureName(System.Globalization.CultureInfo c)
         => string.IsNullOrEmpty(c.Name) ? "инвариантная" : c.Name;
 
     internal static bool IsAdmin()
@@ -104,13 +104,13 @@ internal static class Log
             foreach (var f in files.Skip(keepFiles))
                 try { f.Delete(); } catch { }
 
-            var current = files.FirstOrDefault(f => f.FullName == File_);
+            var current = files.FirstOrDefault(f => f.FullName == FilePath);
             if (current is not null && current.Length > maxBytes)
             {
                 // Усекаем — сохраняем последние 2000 строк.
-                var lines = File.ReadLines(File_).TakeLast(2000).ToList();
-                File.WriteAllLines(File_, lines);
-                Write(LogLevel.Warn, "журнал", $"файл был усечён из-за размера");
+                var lines = File.ReadLines(FilePath).TakeLast(2000).ToList();
+                File.WriteAllLines(FilePath, lines);
+                Write(LogLevel.Warn, "журнал", "файл был усечён из-за размера");
             }
         }
         catch { }

@@ -10,14 +10,14 @@ internal static class State
 {
     static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ScDoctor");
-    static string File_ => Path.Combine(Dir, "state.json");
+    static string FilePath => Path.Combine(Dir, "state.json");
 
     public static Snapshot? Load()
     {
         try
         {
-            if (!System.IO.File.Exists(File_)) return null;
-            return JsonSerializer.Deserialize<Snapshot>(System.IO.File.ReadAllText(File_));
+            if (!File.Exists(FilePath)) return null;
+            return JsonSerializer.Deserialize<Snapshot>(File.ReadAllText(FilePath));
         }
         catch { return null; }
     }
@@ -35,7 +35,7 @@ internal static class State
                        .ToDictionary(g => g.Key, g => g.First().Version, StringComparer.OrdinalIgnoreCase),
                 p.Gpus.GroupBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
                       .ToDictionary(g => g.Key, g => g.First().DriverVersion, StringComparer.OrdinalIgnoreCase));
-            System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(snap, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(snap, new JsonSerializerOptions { WriteIndented = true }));
             Log.Debug("слепок", $"сохранён: каналов {snap.GameVersions.Count}, адаптеров {snap.DriverVersions.Count}");
         }
         catch (Exception e)
