@@ -5,7 +5,7 @@ using System.IO;
 namespace ScDoctor;
 
 /// <summary>
-/// Резервная копия перед удалением или перезаписью (ТЗ, §13): одна папка
+/// Резервная копия перед удалением или перезаписью: одна папка
 /// %APPDATA%\ScDoctor\backups\&lt;дата-время&gt; на одно применённое решение.
 /// </summary>
 internal sealed class BackupSession

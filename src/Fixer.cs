@@ -8,18 +8,18 @@ using System.Runtime.InteropServices;
 namespace ScDoctor;
 
 /// <summary>
-/// Исполняет §решение (ТЗ, раздел 9). Каждая операция проверяет, что путь
-/// лежит в разрешённой зоне (ТЗ, раздел 15), и идёт только через корзину.
+/// Исполняет решение. Каждая операция проверяет, что путь
+/// лежит в разрешённой зоне, и идёт только через корзину.
 /// </summary>
 internal static class Fixer
 {
-    // файлы, которые ни при каких действиях не трогаем (ТЗ, раздел 15)
+    // файлы, которые ни при каких действиях не трогаем
     private static readonly string[] NeverTouch =
         { "Data.p4k", "Bin64", "EasyAntiCheat", "build_manifest.id", "client.crt",
           "user.cfg", "global.ini", "actionmaps.xml", "attributes.xml",
           "StarCitizen_Launcher.exe", "loginData.json", "launcherData.json" };
 
-    /// <summary>Разрешённые корни для операций — только кеши и папки логов (ТЗ, раздел 15).</summary>
+    /// <summary>Разрешённые корни для операций — только кеши и папки логов.</summary>
     private static List<string> AllowedRoots(SystemProfile p)
     {
         var roots = new List<string>
@@ -74,8 +74,7 @@ internal static class Fixer
     {
         try
         {
-            var tag = "решение";
-            Log.Info(tag, $"{(dryRun ? "предпросмотр" : "выполняю")}: {a.Kind} · {a.Preview}" +
+            Log.Info("решение", $"{(dryRun ? "предпросмотр" : "выполняю")}: {a.Kind} · {a.Preview}" +
                           (backup == null ? "" : " · с резервной копией"));
             return a.Kind switch
             {
@@ -101,7 +100,7 @@ internal static class Fixer
         a.Args.TryGetValue(key, out var v) ? v
         : throw new ArgumentException($"в действии {a.Kind} нет параметра «{key}»");
 
-    /// <summary>Действие меняет файлы и потому просит копию по ТЗ, §13.</summary>
+    /// <summary>Действие меняет файлы и потому просит резервную копию.</summary>
     public static bool NeedsBackup(AutoAction a) =>
         a.Kind is "delete-dir" or "delete-mask" or "keep-newest" or "set-renderer" or "remove-renderer";
 
@@ -253,8 +252,8 @@ internal static class Fixer
             return new FixResult(false,
                 busy == 0 ? "удалять нечего"
                           : $"свободных файлов нет: все {busy} держит видеодрайвер или другая " +
-                            $"программа, рисующая через видеокарту. Повторные попытки не помогут — " +
-                            $"они уйдут после перезагрузки компьютера",
+                            "программа, рисующая через видеокарту. Повторные попытки не помогут — " +
+                            "они уйдут после перезагрузки компьютера",
                 0, null);
 
         if (backup != null)
@@ -284,8 +283,8 @@ internal static class Fixer
         // файлы, оставшиеся — те же, что держат видеодрайвер. Идти на второй раунд
         // бессмысленно: они откроются только после перезагрузки, и это прямо сказано.
         var note = $"осталось {restCount} файлов ({Fs.Human(rest)}) — их держит " +
-                   $"видеодрайвер. Повторные попытки не помогут, они уйдут после перезагрузки " +
-                   $"компьютера";
+                   "видеодрайвер. Повторные попытки не помогут, они уйдут после перезагрузки " +
+                   "компьютера";
         return new FixResult(true,
             $"удалено {removed} файлов ({Fs.Human(freed)})", freed, note);
     }
@@ -398,8 +397,6 @@ internal static class Fixer
             using var _ = File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             return true;
         }
-        catch (IOException) { return false; }
-        catch (UnauthorizedAccessException) { return false; }
         catch (Exception) { return false; }
     }
 
@@ -464,7 +461,7 @@ internal static class Fixer
 
     /// <summary>
     /// Почему именно это действие сейчас нельзя выполнить — или null, если можно.
-    /// Предпросмотр и выполнение ходят одним путём (ТЗ, раздел 15, правило 1).
+    /// Предпросмотр и выполнение ходят одним путём.
     /// </summary>
     public static string? Blocker(Remedy r, SystemProfile p)
     {

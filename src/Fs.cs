@@ -4,10 +4,10 @@ using System.IO;
 
 namespace ScDoctor;
 
-/// <summary>Работа с файлами, безопасная для больших каталогов (ТЗ, раздел 5, раздел 15).</summary>
+/// <summary>Работа с файлами, безопасная для больших каталогов.</summary>
 internal static class Fs
 {
-    /// <summary>Перекрученные точки повторной обработки не обходим: связи и junction на другие диски.</summary>
+    /// <summary>Точки повторной обработки — ссылки и junction на другие диски — не обходим.</summary>
     public static bool IsLink(string path)
     {
         try
@@ -44,7 +44,7 @@ internal static class Fs
             }
             catch
             {
-                // нет доступа к папке — пропускаем (ТЗ, раздел 14)
+                // нет доступа к папке — пропускаем
             }
         }
         return files;
@@ -86,8 +86,8 @@ internal static class Fs
     }
 
     /// <summary>
-    /// Путь для показа пользователю: %LOCALAPPDATA% вместо длинной строки профиля
-    /// (docs/sc-doctor/TECH-DESIGN.md, §21 ?-1). Файл при этом трогается прежний.
+    /// Путь для показа пользователю: %LOCALAPPDATA% вместо длинной строки профиля.
+    /// Файл при этом трогается прежний.
     /// </summary>
     public static string Short(string path)
     {
