@@ -9,7 +9,7 @@ internal static class CollectGame
     private static readonly string[] KnownChannels =
         ["LIVE", "PTU", "EPTU", "HOTFIX", "TECH-PREVIEW"];
 
-    public static List<GameInstall> FindAll(string forcedPath)
+    public static List<GameInstall> FindAll(string? forcedPath)
     {
         var roots = new List<string>();
 
@@ -107,12 +107,12 @@ internal static class CollectGame
             var junk = ReadJunk(channelPath);
             var foreign = ForeignFiles(channelPath);
 
-            var easDir = Path.Combine(channelPath, "EasyAntiCheat");
-            bool easPresent = Directory.Exists(easDir);
-            bool easSetup = easPresent && File.Exists(Path.Combine(easDir, "EasyAntiCheat_EOS_Setup.exe"));
+            var eacDir = Path.Combine(channelPath, "EasyAntiCheat");
+            bool eacPresent = Directory.Exists(eacDir);
+            bool eacSetup = eacPresent && File.Exists(Path.Combine(eacDir, "EasyAntiCheat_EOS_Setup.exe"));
 
             return new GameInstall(channelPath, channel, branch, version, buildDate, changeNum,
-                cfg, raw, clients, loc, junk, foreign, easPresent, easSetup);
+                cfg, raw, clients, loc, junk, foreign, eacPresent, eacSetup);
         }
         catch { return null; }
     }
@@ -197,8 +197,8 @@ internal static class CollectGame
             mtime = fi.LastWriteTime;
         }
 
-        int bCount = 0;
-        long bSize = 0;
+        int backupCount = 0;
+        long backupBytes = 0;
         bool hasJson = false, hasPortal = false;
         try
         {
@@ -209,8 +209,8 @@ internal static class CollectGame
                     var name = Path.GetFileName(f);
                     if (name.StartsWith("global.backup", StringComparison.OrdinalIgnoreCase))
                     {
-                        bCount++;
-                        bSize += new FileInfo(f).Length;
+                        backupCount++;
+                        backupBytes += new FileInfo(f).Length;
                     }
                     if (name.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) hasJson = true;
                     if (name.Equals("sc-portal-rus.json", StringComparison.OrdinalIgnoreCase)) hasPortal = true;
@@ -219,7 +219,7 @@ internal static class CollectGame
         }
         catch { }
 
-        return new LocalizationInfo(language, exists, size, mtime, bCount, bSize, hasJson, hasPortal);
+        return new LocalizationInfo(language, exists, size, mtime, backupCount, backupBytes, hasJson, hasPortal);
     }
 
     private static JunkInfo ReadJunk(string channelPath)

@@ -30,11 +30,11 @@ internal static class CollectLauncher
             }
 
             string? cur = null, latest = null;
-            foreach (System.Text.RegularExpressions.Match m in RxVersion.Matches(text)) { cur = m.Groups["cur"].Value; latest = m.Groups["latest"].Value; }
+            foreach (Match m in RxVersion.Matches(text)) { cur = m.Groups["cur"].Value; latest = m.Groups["latest"].Value; }
 
             var errors = new List<string>();
             var seen = new HashSet<string>();
-            foreach (System.Text.RegularExpressions.Match m in RxError.Matches(text).Reverse())
+            foreach (Match m in RxError.Matches(text).Reverse())
             {
                 var msg = Regex.Unescape(m.Groups["msg"].Value).Trim();
                 var key = msg.Length > 60 ? msg[..60] : msg;

@@ -21,7 +21,7 @@ internal sealed record GameInstall(
     Dictionary<string, string> UserCfg,
     List<string> UserCfgRawLines,
     List<ClientProfile> Clients,
-    LocalizationInfo Localization,
+    LocalizationInfo? Localization,
     JunkInfo Junk,
     List<string> ForeignFiles,
     bool EacFolderPresent = true,

@@ -209,7 +209,7 @@ static class Rules
     static void Hardware(SystemProfile p, RulesData r, List<Finding> f)
     {
         // Встроенная графика у гибридного ноутбука — и ни одна чистка кеша здесь не поможет.
-        string chosen = p.Log?.ChosenGpu;
+        string? chosen = p.Log?.ChosenGpu;
         if (chosen is not null)
         {
             var kind = p.Log.Adapters.FirstOrDefault(a => a.Name == chosen)?.Kind ?? "";

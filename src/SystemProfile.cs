@@ -21,9 +21,9 @@ internal sealed record SystemProfile(
     List<GameInstall> Games,
     List<ShaderCache> ShaderCaches,
     List<VendorCache> VendorCaches,
-    GameLogInfo Log,
+    GameLogInfo? Log,
     List<WindowsEvent> WindowsEvents,
-    LauncherInfo Launcher,
+    LauncherInfo? Launcher,
     NetworkInfo Network,
     List<string> RunningProcesses,
     Snapshot? Previous);

@@ -73,11 +73,11 @@ internal static class Sandbox
     public static SystemProfile Profile() => new("2026-12-11 10:00:00",
         new OsInfo("Windows 11", "10.0.22631", true), new CpuInfo("CPU", 16, 8),
         new MemoryInfo(65536, 40000, new PagefileInfo(true, false, @"?:\pagefile.sys")),
-        new(), new(), new(), new WindowsSettings(null, null, null, "?"), new(), new(), new(), null!, new(), null!,
+        new(), new(), new(), new WindowsSettings(null, null, null, "?"), new(), new(), new(), null, new(), null,
         new NetworkInfo(new(), new(), new(), false, null), new(), new Snapshot("", new(), new()));
 
     public static GameInstall Install(string path, params ClientProfile[] clients) =>
-        new(path, "LIVE", Branch, "4.0.2.9428615", "", "", new(), new(), clients.ToList(), null!,
+        new(path, "LIVE", Branch, "4.0.2.9428615", "", "", new(), new(), clients.ToList(), null,
             new JunkInfo(0, 0, 0, 0, 0, 0, 0), new());
 
     public static List<string> Ids(IEnumerable<Finding> findings) => findings.Select(f => f.Id).ToList();
