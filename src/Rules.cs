@@ -42,7 +42,7 @@ static class Rules
                 "Остались временные файлы графики от старых версий игры",
                 string.Join("\n", stale.Select(c => $"  {c.FolderName} — {Fs.Human(c.Bytes)}, последнее обращение {c.LastWrite:dd.MM.yyyy}")) +
                 "\n  Этих версий игры на компьютере больше нет, файлы не пригодятся.",
-                $"Их можно удалить: место освободится, игра ничего не заметит.",
+                "Их можно удалить: место освободится, игра ничего не заметит.",
                 total,
                 Fix.Auto($"Удалить {Fs.Human(total)}",
                     stale.Select(c => Fix.DeleteDir(c.Path, $"удалить {c.FolderName} ({Fs.Human(c.Bytes)})")).ToArray(),
@@ -116,7 +116,7 @@ static class Rules
                     RemedyRisk.NeedsGameClosed, "Перед удалением делается резервная копия, а сами файлы уходят в корзину.")));
     }
 
-    // ---------------------------------------------------------------- мусорь
+    // ---------------------------------------------------------------- мусор
     static void Junk(SystemProfile p, RulesData r, List<Finding> f)
     {
         foreach (var g in p.Games)
@@ -170,8 +170,7 @@ static class Rules
         }
         foreach (var g in p.Games)
         {
-            var ch = g.Channel;
-            if (p.Previous.GameVersions.TryGetValue(ch, out var was) && was != g.Version)
+            if (p.Previous.GameVersions.TryGetValue(g.Channel, out var was) && was != g.Version)
                 f.Add(new Finding("trigger.build", Severity.Warning, "Триггеры",
                     $"[{g.Channel}] Игра обновилась: {was} → {g.Version}",
                     "  Временные файлы графики, собранные для прошлой версии, игрой уже не используются.\n" +
@@ -195,7 +194,7 @@ static class Rules
                         p.VendorCaches.Where(v => v.Vendor == gpu.Vendor)
                                       .Select(v => Fix.DeleteDir(v.Path, "очистить " + Fs.Short(v.Path))).ToArray(),
                         new[] { "Закрой игру и лаунчер.",
-                        $"Часть файлов держит сам видеодрайвер и любые запущенные приложения, которые рисуют через видеокарту (браузер, мессенджеры). Полностью папка очищается только после перезагрузки.",
+                        "Часть файлов держит сам видеодрайвер и любые запущенные приложения, которые рисуют через видеокарту (браузер, мессенджеры). Полностью папка очищается только после перезагрузки.",
                         gpu.Vendor == "AMD"
                             ? "AMD Adrenalin → Игры → Графика → Дополнительно → Сбросить кеш шейдеров."
                             : "Нажми Win+R, вставь %LOCALAPPDATA%\\NVIDIA и удали содержимое папок DXCache и GLCache.",
@@ -416,12 +415,11 @@ static class Rules
                             "Если кадров не хватает, не снижай разрешение, а включи DLSS/FSR/TSR: картинка будет заметно чётче.")));
 
                 // На высоком разрешении без апскейлера кадров мало — чистка кеша здесь не поможет.
-                int res = Num(c.Attributes, "Width");
                 int up = Num(c.Attributes, "Upscaling");
-                if (res >= 3840 && up == 0)
+                if (w >= 3840 && up == 0)
                     f.Add(new Finding("settings.upscaling", Severity.Advice, "Настройки",
                         where + "4K без апскейлера",
-                        $"  Разрешение {res}×{h}, Upscaling = 0.",
+                        $"  Разрешение {w}×{h}, Upscaling = 0.",
                         "Включить DLSS/FSR/TSR в режиме «Качество» — обычно заметная прибавка кадров без потери картинки.",
                         Remedy: Fix.Manual("Игра → Настройки → Графика → раздел повышения разрешения (Upscaling).",
                             "Владельцам NVIDIA — DLSS, AMD — FSR, в остальных случаях TSR.",
@@ -891,21 +889,21 @@ static class Rules
     {
         if (p.Log is null || (!p.Log.MatchedSignatures.ContainsKey("sig.device-lost")
             && !p.WindowsEvents.Any(e => e.Kind == "gpu"))) return;
-        var candidates = new[]
+        var candidates = new (string Layer, string Product, string Step)[]
         {
             ("VK_LAYER_OBS_HOOK", "OBS Studio", "OBS Studio: у часов найди значок OBS → правая кнопка → «Выход»."),
             ("VK_LAYER_VALVE_steam_overlay", "Steam", "Steam: у часов найди значок Steam → правая кнопка → «Выход». Закрыть только окно Steam недостаточно."),
             ("VK_LAYER_EOS_Overlay", "Epic Games Launcher", "Epic Games Launcher: у часов найди значок Epic → правая кнопка → «Выход».")
-        }.Where(x => p.Log.VulkanLayers.Any(layer => layer.Equals(x.Item1, StringComparison.OrdinalIgnoreCase))).ToList();
+        }.Where(x => p.Log.VulkanLayers.Any(layer => layer.Equals(x.Layer, StringComparison.OrdinalIgnoreCase))).ToList();
         if (candidates.Count == 0) return;
         var steps = new List<string> { "Полностью закрой Star Citizen и RSI Launcher." };
-        steps.AddRange(candidates.Select(x => x.Item3));
+        steps.AddRange(candidates.Select(x => x.Step));
         steps.Add("Запусти RSI Launcher и сделай один тестовый запуск игры без этих программ.");
         steps.Add("Вылет исчез — включай программы по одной. Та, после которой ошибка вернётся, и есть кандидат для настройки или удаления.");
         steps.Add("Вылет остался — верни программы как было: их наличие не доказано причиной.");
         f.Add(new Finding("env.overlay-test", Severity.Advice, "Окружение",
             "Проверочный запуск без программ, которые могут встраиваться в Vulkan",
-            $"  В последнем Game.log зарегистрированы: {string.Join(", ", candidates.Select(x => x.Item2))}.\n" +
+            $"  В последнем Game.log зарегистрированы: {string.Join(", ", candidates.Select(x => x.Product))}.\n" +
             "  Они могут быть выключены и не являются доказанной причиной. Карточка показана только потому, что рядом есть сброс GPU/драйвера.",
             "На один запуск полностью закрыть эти программы и сравнить результат.",
             Remedy: Fix.Manual(steps.ToArray())));
