@@ -123,8 +123,8 @@ internal static class CollectGame
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             var data = doc.RootElement.GetProperty("Data");
-            string S(string n) => data.TryGetProperty(n, out var v) ? (v.GetString() ?? "") : "";
-            return (S("Branch"), S("Version"), S("BuildDateStamp"), S("RequestedP4ChangeNum"));
+            string Value(string name) => data.TryGetProperty(name, out var v) ? (v.GetString() ?? "") : "";
+            return (Value("Branch"), Value("Version"), Value("BuildDateStamp"), Value("RequestedP4ChangeNum"));
         }
         catch { return ("?", "?", "?", ""); }
     }

@@ -1,7 +1,7 @@
 namespace ScDoctor;
 
 internal sealed record Remedy(
-    string? AutoTitle,              // null = nothing automatic
+    string? AutoTitle,              // null — автоматической части нет
     List<AutoAction> Auto,
     List<string> Manual,
     RemedyRisk Risk = RemedyRisk.Safe,

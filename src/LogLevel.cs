@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace ScDoctor;
 
 internal enum LogLevel { Debug, Info, Warn, Error }

@@ -143,7 +143,7 @@ internal sealed class RulesData
     {
         public string Id { get; set; } = "";
         public string Match { get; set; } = "";
-        public string Severity { get; set; } = "warning"; // ok | info | warning | fail
+        public string Severity { get; set; } = "warning"; // critical | warning | advice | info
         public string Title { get; set; } = "";
         public string Explain { get; set; } = "";
         public string Action { get; set; } = "";
