@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace ScDoctor;
 
 internal sealed record NetworkInfo(
